@@ -2,7 +2,6 @@ using System.Windows;
 using AssemblySuite.Elevator.Common;
 using AssemblySuite.Elevator.Shell;
 using Microsoft.Extensions.Configuration;
-using MahApps.Metro;
 
 namespace AssemblySuite.Elevator
 {

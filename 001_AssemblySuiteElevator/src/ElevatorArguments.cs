@@ -195,7 +195,8 @@ namespace AssemblySuite.Elevator
             if (!string.IsNullOrEmpty(CallingProcessPath))
             {
                 arguments.Add("--CallingProcessPath");
-                arguments.Add(CallingProcessPath);
+                // Quoted so a path with spaces stays one token.
+                arguments.Add($"\"{CallingProcessPath}\"");
             }
 
             if (!string.IsNullOrEmpty(Version))

@@ -22,6 +22,7 @@ namespace AssemblySuite.Installer
         {
             // Set before base.OnStartup so anything it starts can already read Arguments.
             Arguments = new InstallerArguments(e.Args);
+            Log("Started with arguments: " + string.Join(" ", e.Args));
 
             // Call the base event.
             base.OnStartup(e);

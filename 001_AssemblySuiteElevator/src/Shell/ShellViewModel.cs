@@ -21,7 +21,7 @@ namespace AssemblySuite.Elevator.Shell
     {
         private readonly IWindowManager windowManager;
         private readonly StartAssemblySuiteSettingsPersistence startAssemblySuiteSettingsPersistence;
-        private readonly TaktiqProduct product;
+        private readonly RalvoviaProduct product;
         private readonly Logger logger;
         private readonly RegistryHelper registryHelper;
         private readonly InstallationPaths installationPaths;
@@ -184,7 +184,7 @@ namespace AssemblySuite.Elevator.Shell
             return $"{userMessage}{Environment.NewLine}{Environment.NewLine}Technical Details:{Environment.NewLine}{exceptionMessage}";
         }
 
-        private static string BuildAppArguments(ElevatorArguments arguments, TaktiqProduct product)
+        private static string BuildAppArguments(ElevatorArguments arguments, RalvoviaProduct product)
         {
             var currentProcess = Process.GetCurrentProcess();
             var appArgsBuilder = new StringBuilder();

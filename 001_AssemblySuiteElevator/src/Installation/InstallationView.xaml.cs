@@ -1,0 +1,10 @@
+namespace AssemblySuite.Elevator.Installation
+{
+    public partial class InstallationView
+    {
+        public InstallationView()
+        {
+            InitializeComponent();
+        }
+    }
+}
