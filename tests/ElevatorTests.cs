@@ -23,12 +23,13 @@ namespace AssemblySuite.Tests
         [Fact]
         public void CommandLine_IsReadBackFromToString()
         {
+            var proxy = new ProxySettings { Server = ProxyServer, UserName = "user", Password = "secret" };
             var arguments = new ElevatorArguments(new[]
             {
                 "--install", "--Repair", "--Global", "--CallingPid", "42",
                 "--CallingProcessPath", @"C:\Users\John Smith\AppData\Local\RALVOVIA\AssemblySuite\Elevator.exe",
                 "--SetVersion", "2.4.1", "--CleanUpItems", "\"C:\\old dir;;C:\\old.exe\"",
-                "--Proxy", ProxySettingsSerialization.Serialize(new ProxySettings { Server = ProxyServer }),
+                "--Proxy", ProxySettingsSerialization.Serialize(proxy),
                 "--TargetVersion", "3.0.0", "--OpenFile", @"C:\my files\a.asm", "--Product", "assemblysuite"
             });
 
@@ -40,7 +41,8 @@ namespace AssemblySuite.Tests
             Assert.Equal(arguments.CallingProcessPath, readBack.CallingProcessPath);
             Assert.Equal("2.4.1", readBack.Version);
             Assert.Equal(new[] { @"C:\old dir", "", @"C:\old.exe" }, readBack.CleanUpItems);
-            Assert.Equal(ProxyServer, readBack.ProxySettings.Server);
+            Assert.Equal((ProxyServer, "secret"), (readBack.ProxySettings.Server, readBack.ProxySettings.Password));
+            Assert.DoesNotContain(ProxySettingsSerialization.Serialize(proxy), arguments.ToString());
             Assert.Equal("3.0.0", readBack.TargetVersion);
             Assert.Equal(@"C:\my files\a.asm", readBack.OpenFilePath);
             Assert.Equal(RalvoviaProduct.AssemblySuite, readBack.ProductOverride);

@@ -215,9 +215,10 @@ namespace AssemblySuite.Elevator
 
             if (ProxySettings != null)
             {
-                var proxySettingsAsString = ProxySettingsSerialization.Serialize(ProxySettings);
+                // Encrypted, so the user name and password aren't readable on the command line.
+                var proxySettingsAsString = ProxySettingsSerialization.SerializeEncrypted(ProxySettings);
 
-                arguments.Add("--Proxy");
+                arguments.Add("--ProxyEncrypted");
                 arguments.Add(proxySettingsAsString);
             }
 

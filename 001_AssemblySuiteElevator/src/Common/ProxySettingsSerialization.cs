@@ -18,6 +18,16 @@ namespace AssemblySuite.Elevator.Common
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(proxySettings)));
         }
 
+        public static string SerializeEncrypted(ProxySettings proxySettings)
+        {
+            using (var aes = Aes.Create())
+            using (var encryptor = aes.CreateEncryptor(Constants.ProxyEncryptionKey, Constants.ProxyEncryptionIV))
+            {
+                var bytes = Encoding.UTF8.GetBytes(Serialize(proxySettings));
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
+            }
+        }
+
         /// <summary>
         /// False, with proxySettings null, when the value can't be read.
         /// </summary>

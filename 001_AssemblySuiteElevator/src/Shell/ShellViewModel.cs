@@ -27,7 +27,7 @@ namespace AssemblySuite.Elevator.Shell
         private readonly InstallationPaths installationPaths;
         private readonly InstallAssemblySuiteSettings installSettings;
         private readonly string basePath;
-        private readonly string targetVersion;
+        private string targetVersion;
 
         public ShellViewModel(IWindowManager windowManager)
         {
@@ -106,6 +106,7 @@ namespace AssemblySuite.Elevator.Shell
                     if (TryGetTargetVersionFromInstaller(out var persistedTargetVersion))
                     {
                         arguments.ChangeTargetVersion(persistedTargetVersion);
+                        targetVersion = string.IsNullOrWhiteSpace(persistedTargetVersion) ? null : persistedTargetVersion;
                     }
 
                     if (TryGetPersistedProxyFromInstaller(out var persistedProxy))
@@ -327,6 +328,7 @@ namespace AssemblySuite.Elevator.Shell
 
             if (allRemovedSuccessfully)
             {
+                var handledEntries = 0;
                 foreach (var path in fileSystemEntries)
                 {
                     try
@@ -350,10 +352,13 @@ namespace AssemblySuite.Elevator.Shell
                     {
                         allRemovedSuccessfully = false;
                         logger.Log("Could not delete file or directory during uninstallation: " + path, ex);
-                        HandleUninstallException("There was an error when removing files");
+                        if (!silent)
+                        {
+                            HandleUninstallException("There was an error when removing files");
+                        }
                     }
 
-                    installationViewModel.ProgressValue = (int)(10 + 80d / fileSystemEntries.Count);
+                    installationViewModel.ProgressValue = (int)(10 + 80d * ++handledEntries / fileSystemEntries.Count);
                 }
             }
             installationViewModel.ProgressValue = 90;
@@ -918,7 +923,7 @@ namespace AssemblySuite.Elevator.Shell
         {
             foreach (var appDir in GetAppDirectories(baseDirectory))
             {
-                logger.Log("Remove old app directory: " + Path.GetDirectoryName(appDir.FullName));
+                logger.Log("Remove old app directory: " + appDir.FullName);
                 try
                 {
                     appDir.Delete(true);
@@ -930,7 +935,7 @@ namespace AssemblySuite.Elevator.Shell
             }
 
 
-            foreach (var dir in baseDirectory.GetDirectories("*", SearchOption.TopDirectoryOnly).Where(d => Regex.IsMatch(d.Name, "^de|fr|hu|zh|it|Libs|x64|x86$")))
+            foreach (var dir in baseDirectory.GetDirectories("*", SearchOption.TopDirectoryOnly).Where(d => Regex.IsMatch(d.Name, "^(de|fr|hu|zh|it|Libs|x64|x86)$")))
             {
                 try
                 {
@@ -946,7 +951,7 @@ namespace AssemblySuite.Elevator.Shell
             // The two settings files are excluded because the json pattern would otherwise match
             // and delete the persisted start and install settings.
             foreach (var file in baseDirectory.GetFiles("*", SearchOption.TopDirectoryOnly).Where(f =>
-                Regex.IsMatch(f.Name, "^client.wyc|update.exe|[\\w|\\.]+.(json|pdb|md)$") &&
+                Regex.IsMatch(f.Name, "^(client.wyc|update.exe|[\\w|\\.]+.(json|pdb|md))$") &&
                 !f.Name.Equals("startAssemblySuiteSettings.json", StringComparison.InvariantCultureIgnoreCase) &&
                 !f.Name.Equals("installAssemblySuiteSettings.json", StringComparison.InvariantCultureIgnoreCase)))
             {

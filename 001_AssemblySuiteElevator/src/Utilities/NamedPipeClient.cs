@@ -26,8 +26,9 @@ namespace AssemblySuite.Elevator.Utilities
         {
             try
             {
-                // Picks the most recently started AssemblySuite process.
+                // Picks the most recently started AssemblySuite process of this session.
                 var firstAssemblySuite = Process.GetProcessesByName("AssemblySuite")
+                    .Where((p) => p.SessionId == Process.GetCurrentProcess().SessionId)
                     .OrderByDescending((p) => p.StartTime)
                     .FirstOrDefault();
 
