@@ -27,8 +27,9 @@ namespace AssemblySuite.Elevator.Utilities
             try
             {
                 // Picks the most recently started AssemblySuite process of this session.
+                var sessionId = Process.GetCurrentProcess().SessionId;
                 var firstAssemblySuite = Process.GetProcessesByName("AssemblySuite")
-                    .Where((p) => p.SessionId == Process.GetCurrentProcess().SessionId)
+                    .Where((p) => p.SessionId == sessionId)
                     .OrderByDescending((p) => p.StartTime)
                     .FirstOrDefault();
 
