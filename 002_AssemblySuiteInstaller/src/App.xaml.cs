@@ -54,15 +54,15 @@ namespace AssemblySuite.Installer
             string entry = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [INSTALLER] " + message;
 
             /* Specify log path where files can also be read if elevated. */
-            string fp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALVOVIA", Arguments.Product.ToString(), $"{Arguments.Product}_Installation.log");
+            string logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALVOVIA", Arguments.Product.ToString(), $"{Arguments.Product}_Installation.log");
 
             /* Attempt to write the log. */
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(fp) ?? string.Empty);
+                Directory.CreateDirectory(Path.GetDirectoryName(logFilePath) ?? string.Empty);
                 // Append creates the file if missing; ReadWrite sharing lets other handles read or
                 // write it meanwhile.
-                using (FileStream stream = new FileStream(fp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                using (FileStream stream = new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
                     writer.WriteLine(entry);

@@ -33,12 +33,12 @@ namespace AssemblySuite.Elevator.Shell
         {
             this.windowManager = windowManager;
 
-            var p = DetermineInstallParameters.ForArguments(App.Arguments);
+            var installParams = DetermineInstallParameters.ForArguments(App.Arguments);
 
-            product = p.Product;
-            installSettings = p.InstallSettings;
-            basePath = p.BasePath;
-            installationPaths = p.InstallationPaths;
+            product = installParams.Product;
+            installSettings = installParams.InstallSettings;
+            basePath = installParams.BasePath;
+            installationPaths = installParams.InstallationPaths;
             startAssemblySuiteSettingsPersistence = new StartAssemblySuiteSettingsPersistence(product);
             // A non-blank TargetVersion from the command line wins over the installer settings,
             // and blank values count as absent. Example: a blank argument with "3.1.0" in settings
@@ -210,8 +210,7 @@ namespace AssemblySuite.Elevator.Shell
                 appArgsBuilder.Append(openFileArgs);
             }
 
-            var productArg = $" --Product {product}";
-            appArgsBuilder.Append(productArg);
+            appArgsBuilder.Append($" --Product {product}");
 
             return appArgsBuilder.ToString();
         }
